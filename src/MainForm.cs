@@ -45,7 +45,7 @@ namespace SoundConv
     {
       int hr = 0;
       Guid clsid = new Guid ("{3C78B8E2-6C4D-11D1-ADE2-0000F8754B99}");
-      IBaseFilter wav_dest = (IBaseFilter)Activator.CreateInstance (Type.GetTypeFromCLSID (clsid));
+      IBaseFilter wav_dest = (IBaseFilter)Activator.CreateInstance (ComRegistry.GetTypeFromCLSID (clsid));
       hr = pGraph.AddFilter (wav_dest, @"WAV Dest");
       checkHR (hr, "Can't add WAV Dest to graph");
 
@@ -85,7 +85,7 @@ namespace SoundConv
       int hr = 0;
       Guid clsid = new Guid ("{B8D27088-FF5F-4B7C-98DC-0E91A1696286}");
       Guid clsid2 = new Guid ("{36A5F770-FE4C-11CE-A8ED-00AA002FEAB5}");
-      IBaseFilter mp3Enc = (IBaseFilter)Activator.CreateInstance (Type.GetTypeFromCLSID (clsid));
+      IBaseFilter mp3Enc = (IBaseFilter)Activator.CreateInstance (ComRegistry.GetTypeFromCLSID (clsid));
       hr = pGraph.AddFilter (mp3Enc, @"LAME Audio Encoder");
       checkHR (hr, "Can't add LAME Audio Encoder to graph");
 
@@ -94,7 +94,7 @@ namespace SoundConv
       hr = pBuilder.RenderStream (null, MediaType.Audio, pSampleGrabber, null, mp3Enc);
       checkHR (hr, "Can't connect SampleGrabber and LAME Audio Encoder");
 
-      IBaseFilter dump = (IBaseFilter)Activator.CreateInstance (Type.GetTypeFromCLSID (clsid2));
+      IBaseFilter dump = (IBaseFilter)Activator.CreateInstance (ComRegistry.GetTypeFromCLSID (clsid2));
       hr = pGraph.AddFilter (dump, @"Dump");
       checkHR (hr, "Can't add Dump to graph");
 
@@ -121,14 +121,14 @@ namespace SoundConv
       int hr = 0;
       Guid clsid = new Guid ("{5C94FE86-B93B-467F-BFC3-BD6C91416F9B}");
       Guid clsid2 = new Guid ("{1F3EFFE4-0E70-47C7-9C48-05EB99E20011}");
-      IBaseFilter vorbisEnc = (IBaseFilter)Activator.CreateInstance (Type.GetTypeFromCLSID (clsid));
+      IBaseFilter vorbisEnc = (IBaseFilter)Activator.CreateInstance (ComRegistry.GetTypeFromCLSID (clsid));
       hr = pGraph.AddFilter (vorbisEnc, @"Vorbis Encode Filter");
       checkHR (hr, "Can't add Vorbis Encode Filter to graph");
 
       hr = pBuilder.RenderStream (null, MediaType.Audio, pSampleGrabber, null, vorbisEnc);
       checkHR (hr, "Can't connect SampleGrabber and Vorbis Encode Filter");
 
-      IBaseFilter oggMux = (IBaseFilter)Activator.CreateInstance (Type.GetTypeFromCLSID (clsid2));
+      IBaseFilter oggMux = (IBaseFilter)Activator.CreateInstance (ComRegistry.GetTypeFromCLSID (clsid2));
       hr = pGraph.AddFilter (oggMux, @"Ogg Mux Filter");
       checkHR (hr, "Can't add Ogg Mux Filter to graph");
 
@@ -190,7 +190,7 @@ namespace SoundConv
       DsUtils.FreeAMMediaType (mt);
       checkHR (hr, "Can't set format");
 
-      IBaseFilter dump = (IBaseFilter)Activator.CreateInstance (Type.GetTypeFromCLSID (clsid));
+      IBaseFilter dump = (IBaseFilter)Activator.CreateInstance (ComRegistry.GetTypeFromCLSID (clsid));
       hr = pGraph.AddFilter (dump, @"Dump");
       checkHR (hr, "Can't add Dump to graph");
 
@@ -358,10 +358,12 @@ namespace SoundConv
         foreach (IBaseFilter filter in filters)
         {
           pGraph.RemoveFilter (filter);
-          Marshal.ReleaseComObject (filter);
+          if (Marshal.IsComObject (filter))
+            Marshal.ReleaseComObject (filter);
         }
 
-        Marshal.ReleaseComObject (pGraph);
+        if (Marshal.IsComObject (pGraph))
+          Marshal.ReleaseComObject (pGraph);
         Marshal.FreeCoTaskMem (ptrFetched);
       }
       catch (COMException cex)
@@ -407,13 +409,13 @@ namespace SoundConv
       if (infile.ToLowerInvariant ().EndsWith (".ogg"))
       {
         clsid = new Guid ("{564FD788-86C9-4444-971E-CC4A243DA150}");
-        IBaseFilter demuxer = (IBaseFilter)Activator.CreateInstance (Type.GetTypeFromCLSID (clsid));
+        IBaseFilter demuxer = (IBaseFilter)Activator.CreateInstance (ComRegistry.GetTypeFromCLSID (clsid));
         hr = pGraph.AddFilter (demuxer, @"Haali Media Splitter (AR)");
         checkHR (hr, "Can't add Haali Media Splitter (AR) to graph");
       }
 
       clsid = new Guid ("{C1F400A0-3F08-11D3-9F0B-006008039E37}");
-      IBaseFilter pSampleGrabber = (IBaseFilter)Activator.CreateInstance (Type.GetTypeFromCLSID (clsid));
+      IBaseFilter pSampleGrabber = (IBaseFilter)Activator.CreateInstance (ComRegistry.GetTypeFromCLSID (clsid));
       hr = pGraph.AddFilter (pSampleGrabber, @"SampleGrabber");
       checkHR (hr, "Can't add SampleGrabber to graph");
       // Only the major type and subtype are set, so any upstream decoder that can deliver PCM
@@ -466,50 +468,12 @@ namespace SoundConv
       return null;
     }
 
-    // http://stackoverflow.com/questions/593456/the-network-path-was-not-found-exception
-    [DllImport ("ole32.dll")]
-    //The CreateBindCtx function creates a bind context object. A bind context stores information about a particular moniker-binding operation.
-    public static extern int CreateBindCtx (
-        int reserved,
-        out IBindCtx ppbc);
-
-    [DllImport ("ole32.dll")]
-    //The MkParseDisplayName function converts a string into a moniker that identifies the object named by the string.
-    public static extern int MkParseDisplayName (
-        IBindCtx pcb,
-        [MarshalAs (UnmanagedType.LPWStr)] string szUserName,
-        out int pchEaten,
-        out IMoniker ppmk);
-
     /// <summary>
-    /// Parses a device display name into a moniker and binds it to an IBaseFilter. The bind context
-    /// and moniker are released in finally, and the filter is returned to the caller.
+    /// Creates the filter that the COM registry holds under a device display name.
     /// </summary>
     public static IBaseFilter CreateFilter (string displayName)
     {
-      int hr = 0;
-      IBaseFilter filter = null;
-      IBindCtx bindCtx = null;
-      IMoniker moniker = null;
-      try
-      {
-        hr = CreateBindCtx (0, out bindCtx);
-        Marshal.ThrowExceptionForHR (hr);
-        int eaten;
-        hr = MkParseDisplayName (bindCtx, displayName, out eaten, out moniker);
-        Marshal.ThrowExceptionForHR (hr);
-        Guid id = typeof (IBaseFilter).GUID;
-        object obj;
-        moniker.BindToObject (bindCtx, null, ref id, out obj);
-        filter = (IBaseFilter)obj;
-
-      }
-      finally
-      {
-        if (bindCtx != null) Marshal.ReleaseComObject (bindCtx);
-        if (moniker != null) Marshal.ReleaseComObject (moniker);
-      }
-      return filter;
+      return (IBaseFilter)Activator.CreateInstance (ComRegistry.GetTypeFromDisplayName (displayName));
     }
   }
 }
