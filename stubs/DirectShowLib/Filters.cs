@@ -11,7 +11,8 @@ namespace DirectShowLib
 {
   /// <summary>
   /// A filter with at most one input and one output. Process takes what the filter upstream gave
-  /// (a Pcm, or the bytes of an encoded stream) and returns what goes downstream.
+  /// (a Pcm, or the bytes of an encoded stream) and returns what goes downstream; by default it
+  /// passes it on.
   /// </summary>
   public abstract class Filter : IBaseFilter
   {
@@ -41,7 +42,10 @@ namespace DirectShowLib
       return true;
     }
 
-    internal abstract object Process (object data);
+    internal virtual object Process (object data)
+    {
+      return data;
+    }
   }
 
   internal class Pin : IPin
@@ -175,11 +179,6 @@ namespace DirectShowLib
     public OggSplitter () : base (true, true)
     {
     }
-
-    internal override object Process (object data)
-    {
-      return data;
-    }
   }
 
   [Guid ("C1F400A0-3F08-11D3-9F0B-006008039E37")]
@@ -202,11 +201,6 @@ namespace DirectShowLib
     internal override bool Accepts (Filter upstream)
     {
       return mediaType == null || (upstream.majorType == mediaType.majorType && upstream.subType == mediaType.subType);
-    }
-
-    internal override object Process (object data)
-    {
-      return data;
     }
   }
 
