@@ -335,6 +335,11 @@ namespace SoundConv
 
         pMediaControl.Stop ();
 
+        // Only EC_COMPLETE means that all of the input was written; an error or user abort ends the
+        // graph too, and is shown once the graph is stopped.
+        if (e_code != EventCode.Complete)
+          checkHR (-1, "error while processing");
+
         IEnumFilters enumFilters;
         hr = pGraph.EnumFilters (out enumFilters);
         checkHR (hr, "can't enumerate filters");
@@ -460,8 +465,12 @@ namespace SoundConv
         bool found = (pinfo.name == pinname);
         DsUtils.FreePinInfo (pinfo);
         if (found)
+        {
+          Marshal.FreeCoTaskMem (fetched);
           return pins[0];
+        }
       }
+      Marshal.FreeCoTaskMem (fetched);
       // checkHR throws for any negative value, so the return of null below is never reached after
       // this call.
       checkHR (-1, "Pin not found");

@@ -1,5 +1,6 @@
 // Stand-in for DirectShow's filter graph, capture graph builder and COM registry on machines that
-// have none of them. Run pushes the input through the connected filters at once. See README.md.
+// have none of them. Run pushes the input through the connected filters at once, and
+// WaitForCompletion tells how that ended. See README.md.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,6 +12,7 @@ namespace DirectShowLib
   public class FilterGraph : IGraphBuilder, IMediaControl, IMediaEvent
   {
     internal List<Filter> filters = new List<Filter> ();
+    private EventCode code;
 
     public int AddFilter (IBaseFilter filter, string name)
     {
@@ -41,13 +43,15 @@ namespace DirectShowLib
 
     /// <summary>
     /// Runs the whole graph to its end: each source's data goes through the filters downstream of
-    /// it, and the last one writes the output file.
+    /// it, and the last one writes the output file. As in DirectShow, a failure while the data
+    /// flows does not fail Run: it ends the graph with an error abort.
     /// </summary>
     public int Run ()
     {
       foreach (Filter filter in filters)
         if ((filter.hasInput && filter.input == null) || (filter.hasOutput && filter.output == null))
           return DsError.VFW_E_NOT_CONNECTED;
+      code = EventCode.Complete;
       try
       {
         foreach (Filter source in filters.FindAll (f => !f.hasInput))
@@ -57,9 +61,9 @@ namespace DirectShowLib
             data = filter.Process (data);
         }
       }
-      catch (Exception ex)
+      catch (Exception)
       {
-        return ex.HResult;
+        code = EventCode.ErrorAbort;
       }
       return 0;
     }
@@ -70,11 +74,11 @@ namespace DirectShowLib
     }
 
     /// <summary>
-    /// Run has finished by the time it returns, so the graph is complete.
+    /// Run has finished by the time it returns, so this tells how it ended.
     /// </summary>
     public int WaitForCompletion (int timeout, out EventCode code)
     {
-      code = EventCode.Complete;
+      code = this.code;
       return 0;
     }
   }

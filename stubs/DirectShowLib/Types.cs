@@ -73,7 +73,8 @@ namespace DirectShowLib
 
   public enum EventCode
   {
-    Complete = 1
+    Complete = 1,
+    ErrorAbort = 3
   }
 
   public struct PinInfo
@@ -169,6 +170,8 @@ namespace DirectShowLib
         string text;
         if (!texts.TryGetValue (hr, out text))
           text = Marshal.GetExceptionForHR (hr).Message;
+        if (text == "")
+          text = string.Format ("Exception from HRESULT: 0x{0:X8}", hr);
         throw new COMException (text, hr);
       }
     }

@@ -162,9 +162,11 @@ public class MainFormTests : IDisposable
   [Theory]
   [InlineData ("", "out.wav")]
   [InlineData ("tone.wav", "missing/out.wav")]
+  [InlineData ("notes.mp3", "out.wav")]
   public void StartShowsTheFailingStep (string input, string output)
   {
     WriteTone ();
+    File.WriteAllText (Path.Combine (dir, "notes.mp3"), "not a sound");
     Input.Text = input == "" ? "" : Path.Combine (dir, input);
     Output.Text = Path.Combine (dir, output);
     Assert.Equal (new[] { "error", "COM Exception" }, Click ("btnStart", box => box.Close ()));
