@@ -156,12 +156,12 @@ namespace SoundConv
       Guid clsid = new Guid ("{36A5F770-FE4C-11CE-A8ED-00AA002FEAB5}");
       // The codec is created from its display name, not a CLSID, and CreateFilter throws if the
       // name cannot be parsed.
-      IBaseFilter ac3Dec = CreateFilter (@"@device:cm:{33D9A761-90C8-11D0-BD43-00A0C911CE86}\8192AC-3 ACM Codec");
+      IBaseFilter ac3Enc = CreateFilter (@"@device:cm:{33D9A761-90C8-11D0-BD43-00A0C911CE86}\8192AC-3 ACM Codec");
 
-      hr = pGraph.AddFilter (ac3Dec, @"AC-3 ACM Codec");
+      hr = pGraph.AddFilter (ac3Enc, @"AC-3 ACM Codec");
       checkHR (hr, "Can't add AC-3 ACM Codec to graph");
 
-      hr = pBuilder.RenderStream (null, MediaType.Audio, pSampleGrabber, null, ac3Dec);
+      hr = pBuilder.RenderStream (null, MediaType.Audio, pSampleGrabber, null, ac3Enc);
       checkHR (hr, "Can't connect SampleGrabber and AC-3 ACM Codec");
 
       AMMediaType mt = new AMMediaType ();
@@ -185,7 +185,7 @@ namespace SoundConv
 
       // The AC-3 ACM Codec output pin is looked up by the name "Output", and its format is set
       // before it is connected to Dump so that connection uses this format.
-      hr = (GetPin (ac3Dec, "Output") as IAMStreamConfig).SetFormat (mt);
+      hr = (GetPin (ac3Enc, "Output") as IAMStreamConfig).SetFormat (mt);
       // Freed before checkHR so the format block is released even when checkHR throws.
       DsUtils.FreeAMMediaType (mt);
       checkHR (hr, "Can't set format");
@@ -201,7 +201,7 @@ namespace SoundConv
       hr = fileSinkFilter.SetFileName (outfile, null);
       checkHR (hr, "Can't set filename");
 
-      hr = pBuilder.RenderStream (null, MediaType.Audio, ac3Dec, null, dump);
+      hr = pBuilder.RenderStream (null, MediaType.Audio, ac3Enc, null, dump);
       checkHR (hr, "Can't connect AC-3 ACM Codec and Dump");
     }
 
